@@ -88,6 +88,7 @@ namespace Moonlit.WeixinMP
     {
         public Task<CommonTokenResponse> Execute(CommonTokenRequest request, bool throwOnError)
         {
+            if (string.IsNullOrEmpty(request.Secret)) throw new InvalidOperationException("appsecret missing");
             return Task.FromResult(new CommonTokenResponse { AccessToken = Guid.NewGuid().ToString("N") });
         }
     }

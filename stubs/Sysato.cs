@@ -1,5 +1,5 @@
-// Stand-in for the daemon host's libraries (Sysato.Domain, Sysato.Daemon, Sysato.BackgroundTimer), which can't be had:
-// only what the module calls, and a timer runner that does the host's part.
+// Stand-in for the daemon host's libraries (Sysato.*), which can't be had: only what the module calls,
+// and a timer runner that does the host's part.
 using System;
 using System.Linq;
 using System.Reflection;
@@ -63,7 +63,7 @@ namespace Sysato.Daemon
                 }
                 if (typeof(ITimerJob).IsAssignableFrom(type))
                 {
-                    builder.Services.AddSingleton<IHostedService>(x => new TimerJobRunner(type, x.GetRequiredService<IServiceScopeFactory>(), x.GetRequiredService<ILogger<TimerJobRunner>>()));
+                    builder.Services.AddSingleton<IHostedService>(x => ActivatorUtilities.CreateInstance<TimerJobRunner>(x, type));
                 }
             }
             return builder;

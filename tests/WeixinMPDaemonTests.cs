@@ -21,10 +21,13 @@ public class WeixinMPDaemonTests
         var db = scope.ServiceProvider.GetRequiredService<DbContext>();
         db.Database.EnsureCreated();
         var ids = Enumerable.Range(0, 3).Select(_ => Guid.NewGuid().ToString("N")).ToArray();
+        db.Add(new WxmpAccount());
         db.AddRange(ids.Select((id, i) => new WxmpAccount { Name = id, AppId = id, Secret = "secret", AccessToken = "old", AccessTokenExpireAt = DateTime.Now.AddMinutes(i < 2 ? -1 : 30) }));
         db.SaveChanges();
 
-        var result = await scope.ServiceProvider.GetRequiredService<ITimerJob>().Execute(new TimerJobExecuteContext(), CancellationToken.None);
+        var refresh = () => scope.ServiceProvider.GetRequiredService<ITimerJob>().Execute(new TimerJobExecuteContext(), CancellationToken.None);
+        await Assert.ThrowsAsync<InvalidOperationException>(refresh);
+        var result = await refresh();
 
         var helper = scope.ServiceProvider.GetRequiredService<WeixinAccessTokenHelper>();
         var saved = ids.Select(id => db.Set<WxmpAccount>().AsNoTracking().Single(x => x.AppId == id)).ToArray();

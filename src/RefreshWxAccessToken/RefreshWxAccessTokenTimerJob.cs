@@ -43,6 +43,7 @@ namespace Sysato.Module.WeixinMP.Daemon.RefreshWxAccessToken
                 // Pushes the expiry forward before calling the platform, so the entity already
                 // carries a future expiry if the request fails.
                 account.AccessTokenExpireAt=DateTime.Now.AddHours(1);
+                await _unitOfWork.CommitAsync();
 
                 var r = await this._weixinMpClientExecuter.Execute(new CommonTokenRequest()
                     {
@@ -54,7 +55,7 @@ namespace Sysato.Module.WeixinMP.Daemon.RefreshWxAccessToken
                 // Expiry is reset to one hour after the response arrives, not after the request
                 // started.
                 account.AccessTokenExpireAt = DateTime.Now.AddHours(1);
-                // Commits once per account, so accounts refreshed earlier in the loop stay saved
+                // Commits per account, so accounts refreshed earlier in the loop stay saved
                 // if a later one throws.
                 await _unitOfWork.CommitAsync();
                 // The cache is written only after the database commit succeeds, so the cache never
